@@ -4,7 +4,8 @@ using System.IO;
 
 namespace ZalviMex.BravoTro.Tests {
 
-    // Temporary folder holding a copy of the built SolveRio.exe, and the stand-ins of stubs/ to fill it.
+    // A temporary folder holding a copy of the built SolveRio.exe; the programs run there see its registry/ as
+    // Mono's registry and its trusted.pem as the certificates that the wintrust.dll stand-in trusts.
     public static class Tools {
         public static readonly string Stubs = FindStubs();
 
@@ -21,11 +22,14 @@ namespace ZalviMex.BravoTro.Tests {
             return d;
         }
 
-        public static int Run(string file, string args, out string output) {
+        public static int Run(string dir, string file, string args, out string output) {
             ProcessStartInfo psi = new ProcessStartInfo(file, args);
             psi.UseShellExecute = false;
+            psi.WorkingDirectory = dir;
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardError = true;
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(dir, "registry");
+            psi.EnvironmentVariables["WINTRUST_CAFILE"] = Path.Combine(dir, "trusted.pem");
             using (Process p = Process.Start(psi)) {
                 output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
                 p.WaitForExit();
@@ -33,10 +37,10 @@ namespace ZalviMex.BravoTro.Tests {
             }
         }
 
-        public static void MakeBravoTro(string version, string path) {
+        // Runs a stand-in's script of stubs/ in dir.
+        public static void Stub(string dir, string script, string args) {
             string o;
-            if (Run("bash", Path.Combine(Stubs, "bravotro", "make.sh") + " " + version + " " + path, out o) != 0)
-                throw new Exception(o);
+            if (Run(dir, "bash", Path.Combine(Stubs, script) + " " + args, out o) != 0) throw new Exception(o);
         }
     }
 }

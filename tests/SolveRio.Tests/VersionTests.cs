@@ -6,14 +6,14 @@ namespace ZalviMex.BravoTro.Tests {
     public class VersionTests {
         [Fact]
         public void PrintsInstalledVersionOrUnbekannt() {
-            string d = Tools.NewFolder();
-            Tools.MakeBravoTro("2.5.1", Path.Combine(d, "BravoTro.exe"));
-            string o;
-            Assert.Equal(0, Tools.Run("mono", Path.Combine(d, "SolveRio.exe") + " --version", out o));
+            string d = Tools.NewFolder(), o;
+            Tools.Stub(d, "bravotro/make.sh", "2.5.1 BravoTro.exe");
+            Assert.Equal(0, Tools.Run(d, "mono", "SolveRio.exe --version", out o));
             Assert.Equal("2.5.1", o.Trim());
             File.Delete(Path.Combine(d, "BravoTro.exe"));
-            Tools.Run("mono", Path.Combine(d, "SolveRio.exe") + " --version", out o);
+            Tools.Run(d, "mono", "SolveRio.exe --version", out o);
             Assert.Equal("unbekannt", o.Trim());
+            Directory.Delete(d, true);
         }
     }
 }
