@@ -6,7 +6,6 @@
 #include <spawn.h>
 #include <stdint.h>
 #include <stdlib.h>
-#include <string.h>
 #include <sys/wait.h>
 
 #define TRUST_E_SUBJECT_NOT_TRUSTED ((int32_t)0x800B0004)

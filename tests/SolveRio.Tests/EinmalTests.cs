@@ -17,11 +17,7 @@ namespace ZalviMex.BravoTro.Tests {
             Directory.CreateDirectory(Path.Combine(d, "site"));
             server = Process.Start(new ProcessStartInfo("python3", "-u -m http.server 0 --bind 127.0.0.1 --directory site") {
                 UseShellExecute = false, WorkingDirectory = d, RedirectStandardOutput = true });
-            string port = server.StandardOutput.ReadLine().Split(' ')[5];
-            string key = Path.Combine(d, "registry", "LocalMachine", "software", "zalvimex", "bravotro");
-            Directory.CreateDirectory(key);
-            File.WriteAllText(Path.Combine(key, "values.xml"),
-                "<values><value name=\"UpdateBase\" type=\"string\">http://127.0.0.1:" + port + "/</value></values>");
+            Tools.SetUpdateBase(d, server.StandardOutput.ReadLine().Split(' ')[5]);
         }
 
         public void Dispose() {

@@ -45,11 +45,9 @@ namespace ZalviMex.BravoTro.Tests {
             closed.Start();
             int port = ((IPEndPoint)closed.LocalEndpoint).Port;
             closed.Stop();
-            string key = Path.Combine(Tools.NewFolder(), "registry", "LocalMachine", "software", "zalvimex", "bravotro");
-            Directory.CreateDirectory(key);
-            File.WriteAllText(Path.Combine(key, "values.xml"),
-                "<values><value name=\"UpdateBase\" type=\"string\">http://127.0.0.1:" + port + "/</value></values>");
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.GetFullPath(Path.Combine(key, "../../../..")));
+            string settings = Tools.NewFolder();
+            Tools.SetUpdateBase(settings, port.ToString());
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(settings, "registry"));
             Assert.Matches("^ERROR Download fehlgeschlagen: [^\n]*refused[^\n]*\n$", Ask("UPDATE"));
         }
     }

@@ -37,6 +37,14 @@ namespace ZalviMex.BravoTro.Tests {
             }
         }
 
+        // Points HKLM\SOFTWARE\ZalviMex\BravoTro\UpdateBase in dir's registry/ at the loopback port.
+        public static void SetUpdateBase(string dir, string port) {
+            string key = Path.Combine(dir, "registry", "LocalMachine", "software", "zalvimex", "bravotro");
+            Directory.CreateDirectory(key);
+            File.WriteAllText(Path.Combine(key, "values.xml"),
+                "<values><value name=\"UpdateBase\" type=\"string\">http://127.0.0.1:" + port + "/</value></values>");
+        }
+
         // Runs a stand-in's script of stubs/ in dir.
         public static void Stub(string dir, string script, string args) {
             string o;
