@@ -16,16 +16,19 @@ namespace ZalviMex.BravoTro.Tests {
         private static string Ask(string command) {
             string name = "SolveRio-" + Guid.NewGuid().ToString("N");
             MethodInfo handle = typeof(UpdateService).GetMethod("Handle", BindingFlags.NonPublic | BindingFlags.Static);
-            using (NamedPipeServerStream server = new NamedPipeServerStream(name, PipeDirection.InOut, 1))
+            using (NamedPipeServerStream server = new NamedPipeServerStream(name, PipeDirection.InOut, 1,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
             using (NamedPipeClientStream client = new NamedPipeClientStream(".", name, PipeDirection.InOut)) {
                 Task handled = Task.Run(() => { server.WaitForConnection(); handle.Invoke(null, new object[] { server }); });
                 client.Connect(5000);
-                byte[] b = Encoding.UTF8.GetBytes(command + "\n");
-                client.Write(b, 0, b.Length);
-                client.Flush();
-                string answer = new StreamReader(client).ReadToEnd();
-                handled.Wait();
-                return answer;
+                if (command != null) {
+                    byte[] b = Encoding.UTF8.GetBytes(command + "\n");
+                    client.Write(b, 0, b.Length);
+                    client.Flush();
+                }
+                Task<string> answer = Task.Run(() => new StreamReader(client).ReadToEnd());
+                Assert.True(handled.Wait(30000), "Handle still waits for a command");
+                return answer.Result;
             }
         }
 
@@ -37,6 +40,7 @@ namespace ZalviMex.BravoTro.Tests {
             File.Delete(Path.Combine(dir, "BravoTro.exe"));
             Assert.Equal("PONG unbekannt\n", Ask("PING"));
             Assert.Equal("ERROR unbekanntes Kommando\n", Ask("HALLO"));
+            Assert.Equal("ERROR unbekanntes Kommando\n", Ask(null));
 
             object updateLock = typeof(UpdateService).GetField("UpdateLock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             lock (updateLock) Assert.Equal("ERROR Update laeuft schon\n", Ask("UPDATE"));

@@ -99,7 +99,7 @@ namespace ZalviMex.BravoTro {
                 NamedPipeServerStream s = null;
                 try {
                     s = new NamedPipeServerStream(Name, PipeDirection.InOut, 4,
-                        PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096, MakeSecurity());
+                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, MakeSecurity());
                     s.WaitForConnection();
                     if (stopping) { s.Dispose(); break; }
                     NamedPipeServerStream conn = s;
@@ -147,7 +147,9 @@ namespace ZalviMex.BravoTro {
             byte[] one = new byte[1];
             DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (sb.Length < max && DateTime.UtcNow < end) {
-                int n = s.Read(one, 0, 1);
+                IAsyncResult r = s.BeginRead(one, 0, 1, null, null);
+                if (!r.AsyncWaitHandle.WaitOne(Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds))) break;
+                int n = s.EndRead(r);
                 if (n <= 0) break;
                 if (one[0] == '\n') break;
                 if (one[0] != '\r') sb.Append((char)one[0]);
