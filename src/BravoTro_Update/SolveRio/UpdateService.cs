@@ -78,7 +78,7 @@ namespace ZalviMex.BravoTro {
         private void StopListening() {
             stopping = true;
             try {
-                using (NamedPipeClientStream c = new NamedPipeClientStream(".", Name, PipeDirection.InOut))
+                using (NamedPipeClientStream c = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut))
                     c.Connect(500);
             } catch { }
         }
@@ -98,7 +98,7 @@ namespace ZalviMex.BravoTro {
             while (!stopping) {
                 NamedPipeServerStream s = null;
                 try {
-                    s = new NamedPipeServerStream(Name, PipeDirection.InOut, 4,
+                    s = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 4,
                         PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, MakeSecurity());
                     s.WaitForConnection();
                     if (stopping) { s.Dispose(); break; }
