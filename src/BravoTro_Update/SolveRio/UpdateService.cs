@@ -125,8 +125,7 @@ namespace ZalviMex.BravoTro {
                     };
                     if (cmd == "PING") { say("PONG " + VersionText(InstalledVersion())); return; }
                     if (cmd != "UPDATE") { say("ERROR unbekanntes Kommando"); return; }
-                    bool got = Monitor.TryEnter(UpdateLock, 0);
-                    if (!got) { say("ERROR Update laeuft schon"); return; }
+                    if (!Monitor.TryEnter(UpdateLock, 0)) { say("ERROR Update laeuft schon"); return; }
                     try {
                         Log("UPDATE angefordert");
                         string res = DoUpdate(say);
@@ -234,8 +233,7 @@ namespace ZalviMex.BravoTro {
             using (FileStream fs = File.OpenRead(file))
             using (SHA256 sha = SHA256.Create()) {
                 StringBuilder sb = new StringBuilder();
-                byte[] h = sha.ComputeHash(fs);
-                foreach (byte b in h) sb.Append(b.ToString("x2"));
+                foreach (byte b in sha.ComputeHash(fs)) sb.Append(b.ToString("x2"));
                 return sb.ToString();
             }
         }
